@@ -8,14 +8,10 @@ using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using Serilog;
 using Polly;
-using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Click;
 using Plugin.Ixtano.App.Extensions.Order;
-using Plugin.Ixtano.App.Extensions.OrderItem;
 using Plugin.Ixtano.App.Extensions.PayMe;
 using Plugin.Ixtano.App.Models;
-using Plugin.Ixtano.App.Views.Click;
-using Plugin.Ixtano.App.Views.PayMe;
 using RestSharp;
 
 namespace Plugin.Ixtano.App.Processors.PayMe

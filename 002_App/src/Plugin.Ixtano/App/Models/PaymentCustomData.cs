@@ -1,0 +1,11 @@
+namespace Plugin.Ixtano.App.Models
+{
+    public class PayMePaymentCustomData
+    {
+        public string ReceiptId { get; set; }
+    }
+
+    public class ClickPaymentCustomData
+    {
+    }
+}
