@@ -77,7 +77,7 @@ public class PluginTests
         var hall = front.AddOrder(new Order());
         using var plugin = new IxtanoPlugin();
         front.AddPayment(hall, payMeType, 10, false);
-        front.AddPayment(hall, payMeType, 10, true);
+        front.DeletePayment(hall, front.AddPayment(hall, payMeType, 10, true));
         Assert.Contains(front.Shown, line => line.StartsWith("Error: " + Refusal));
         Assert.Contains(front.Shown, line => line.StartsWith("ErrorPopup: " + Refusal));
     }

@@ -64,6 +64,10 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             var orderFromBack = PluginContext.Operations.GetOrderById(order.Id);
             var data = orderFromBack.GetExternalData<PayMePaymentCustomData>(paymentType.Id.ToString());
 
+            if (data == null) {
+                return;
+            }
+
             PluginContext.ReceiptClient.CancelReceipt(data.ReceiptId);
         }
         
